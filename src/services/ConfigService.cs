@@ -8,6 +8,7 @@ namespace TalreVik.Services
     public sealed class LauncherConfig
     {
         public string ApiBase { get; set; } = "";
+        public string GithubManifest { get; set; } = ""; // GitHub update manifest address
         public string RagempZip { get; set; } = "";
         public string UpdateZip { get; set; } = "";
         public bool GameUpdateFromGithub { get; set; }
