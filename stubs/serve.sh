@@ -4,6 +4,6 @@
 set -e
 cd "$(dirname "$0")"
 rm -f server/ragemp.zip server/update.zip
-zip -q server/ragemp.zip ragemp_v.exe
+python3 -m zipfile -c server/ragemp.zip ragemp_v.exe
 cp server/ragemp.zip server/update.zip
 exec python3 -m http.server 8080 --bind 127.0.0.1 --directory server
