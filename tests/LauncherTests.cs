@@ -183,10 +183,14 @@ namespace TalreVik.Tests
         {
             var zipPath = Path.Combine(Paths.RagempDir, "slip.zip");
             Directory.CreateDirectory(Paths.RagempDir);
-            File.WriteAllBytes(zipPath, Zip("../x", "slip"));
+            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+                foreach (var name in new[] { "../x", "../game2/x", "../d/", "sub/" }) zip.CreateEntry(name);
             var dest = Path.Combine(Paths.RagempDir, "game");
             Assert.True(DownloadManager.ExtractZip(zipPath, dest));
             Assert.False(File.Exists(Path.Combine(Paths.RagempDir, "x")));
+            Assert.False(Directory.Exists(Path.Combine(Paths.RagempDir, "game2")));
+            Assert.False(Directory.Exists(Path.Combine(Paths.RagempDir, "d")));
+            Assert.True(Directory.Exists(Path.Combine(dest, "sub")));
         }
 
         [Fact]

@@ -182,9 +182,9 @@ namespace TalreVik.Services
                 using var zip = ZipFile.OpenRead(zipPath);
                 foreach (var entry in zip.Entries)
                 {
-                    if (string.IsNullOrEmpty(entry.Name)) { Directory.CreateDirectory(Path.Combine(destDir, entry.FullName)); continue; }
                     var target = Path.GetFullPath(Path.Combine(destDir, entry.FullName));
-                    if (!target.StartsWith(Path.GetFullPath(destDir), StringComparison.OrdinalIgnoreCase)) continue; // zip-slip guard
+                    if (!target.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(destDir)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue; // zip-slip guard
+                    if (string.IsNullOrEmpty(entry.Name)) { Directory.CreateDirectory(target); continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     entry.ExtractToFile(target, true);
                 }
