@@ -194,6 +194,21 @@ namespace TalreVik.Tests
         }
 
         [Fact]
+        public async Task DownloadThatStopsMidwayFailsInsteadOfHanging()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var prog = new DownloadProgress();
+            var download = DownloadManager.DownloadAsync($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/full.zip",
+                Path.Combine(Paths.RagempDir, "stall.zip"), prog, 0, 0);
+            using var client = await listener.AcceptTcpClientAsync();
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nhalf"));
+            Assert.False(await download.WaitAsync(TimeSpan.FromSeconds(90)));
+            Assert.Equal("Download stalled", prog.Error);
+            listener.Stop();
+        }
+
+        [Fact]
         public async Task ApiWithoutJsonOrWithErrorStatusLeavesVersionEmpty()
         {
             _server.Files["/api/version"] = Encoding.UTF8.GetBytes("not json");

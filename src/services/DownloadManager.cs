@@ -127,7 +127,7 @@ namespace TalreVik.Services
                 while (true)
                 {
                     using var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                    if (got == 0) readCts.CancelAfter(TimeSpan.FromSeconds(60));
+                    readCts.CancelAfter(TimeSpan.FromSeconds(60));
                     int n;
                     try { n = await src.ReadAsync(buffer.AsMemory(0, buffer.Length), readCts.Token).ConfigureAwait(false); }
                     catch (OperationCanceledException) when (!ct.IsCancellationRequested)
