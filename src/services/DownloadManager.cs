@@ -109,8 +109,7 @@ namespace TalreVik.Services
                 using var _ = resp;
                 if (!resp.IsSuccessStatusCode) { prog.Error = $"HTTP {(int)resp.StatusCode}"; return false; }
 
-                long? len = resp.Content.Headers.ContentLength;
-                long total = len ?? 0;
+                long total = resp.Content.Headers.ContentLength ?? 0;
                 prog.Total = total;
 
                 Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
