@@ -118,7 +118,7 @@ namespace TalreVik.Services
 
                 var buffer = new byte[64 * 1024];
                 long got = 0;
-                double limitBps = limitKBps > 0 ? limitKBps * 1024.0 / 1000.0 : 0; // bytes/ms
+                double limitBytesPerMs = limitKBps > 0 ? limitKBps * 1024.0 / 1000.0 : 0; // bytes/ms
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 long lastTick = 0, tickBytes = 0;
                 double ema = 0;
@@ -150,12 +150,12 @@ namespace TalreVik.Services
                         tickBytes = 0; lastTick = now;
                     }
 
-                    if (limitBps > 0)
+                    if (limitBytesPerMs > 0)
                     {
-                        double shouldHave = now * limitBps;
+                        double shouldHave = now * limitBytesPerMs;
                         if (got > shouldHave)
                         {
-                            double waitMs = (got - shouldHave) / limitBps;
+                            double waitMs = (got - shouldHave) / limitBytesPerMs;
                             if (waitMs > 1) await Task.Delay((int)waitMs, ct).ConfigureAwait(false);
                         }
                     }
